@@ -18,7 +18,6 @@ app.MapGet("/entities/{id:int}", (int id, string level) =>
     var fieldTypes = data["EntityTypes"][type].AsArray().Select(f => (string)f).ToList();
     return Results.Json(new
     {
-        Id = id,
         EntityType = new { Id = type, FieldTypes = fieldTypes.Select(f => new { Id = f }) },
         // Shallow carries no fields; DataOnly one per field type, with its stored data or empty.
         Fields = fieldTypes.Where(_ => level == "DataOnly")

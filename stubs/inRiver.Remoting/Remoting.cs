@@ -38,7 +38,6 @@ namespace inRiver.Remoting.Objects
 
     public class Entity
     {
-        public int Id { get; set; }
         public EntityType EntityType { get; set; }
         public List<Field> Fields { get; set; }
 
