@@ -23,6 +23,7 @@ namespace EntityValueSetter
 
                 // The settings value becomes the server address, and the fixed service account is
                 // used.
+                if (!config.ContainsKey("PIMURL")) throw new Exception("PIMURL has not been set!");
                 LoginHelper.InitilaizeRemoteManager(config["PIMURL"]);
 
                 // Runs after sign-in because checking the entity and its field types needs the
@@ -36,9 +37,9 @@ namespace EntityValueSetter
             }
             catch (Exception e)
             {
-                // Every failure ends up here, so only the message is printed and the process still
-                // exits normally.
+                // Every failure ends up here: the message is printed and the process exits with code 1.
                 Console.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -38,6 +38,7 @@ public class Tests(PimServerFixture pim) : IClassFixture<PimServerFixture>
     {
         var output = new StringWriter();
         Console.SetOut(output);
+        Environment.ExitCode = 0;
         typeof(LoginHelper).Assembly.EntryPoint.Invoke(null, [args]);
         return output.ToString().Trim();
     }
@@ -53,6 +54,7 @@ public class Tests(PimServerFixture pim) : IClassFixture<PimServerFixture>
     public void SetsFieldsAndStoresThem()
     {
         Assert.Equal("", RunConfig("EntityID=2", "PIMURL={url}", "ProductName=Desk", "ProductDescription=a=b"));
+        Assert.Equal(0, Environment.ExitCode);
 
         var fields = JsonNode.Parse(File.ReadAllText(pim.DataFile))["Entities"]["2"]["Fields"];
         Assert.Equal("Desk", (string)fields["ProductName"]);
@@ -64,11 +66,13 @@ public class Tests(PimServerFixture pim) : IClassFixture<PimServerFixture>
     [InlineData("EnitityID not found in the system!", "EntityID=99", "PIMURL={url}")]
     [InlineData("EntityID is not recognized as proper number!", "EntityID=one", "PIMURL={url}")]
     [InlineData("EntityID has not been set!", "PIMURL={url}")]
+    [InlineData("PIMURL has not been set!", "EntityID=1")]
     [InlineData("EntityID defined twice in config file", "EntityID=1", "PIMURL={url}", "EntityID=2")]
     public void PrintsWhatIsWrongWithTheConfig(string message, params string[] lines)
     {
         var data = File.ReadAllText(pim.DataFile);
         Assert.Equal(message, RunConfig(lines));
+        Assert.Equal(1, Environment.ExitCode);
         Assert.Equal(data, File.ReadAllText(pim.DataFile));
     }
 
