@@ -9,15 +9,15 @@ namespace EntityValueSetter
         /// <summary>
         /// Uses the built-in service account credentials and never forces a new instance.
         /// </summary>
-        public static void InitilaizeRemoteManager(string address = "http://localhost:8080/")
+        public static void InitializeRemoteManager(string address = "http://localhost:8080/")
         {
             string password = "<PASSWORD>";
             string login = "<SERVICE_ACCOUNT_LOGIN>";
 
-            InitilaizeRemoteManager(login, password, address, false);
+            InitializeRemoteManager(login, password, address, false);
         }
 
-        public static void InitilaizeRemoteManager(string login, string password, string address = "http://localhost:8080/",
+        public static void InitializeRemoteManager(string login, string password, string address = "http://localhost:8080/",
             bool createNewInstance = false)
         {
             // Authenticates only when no instance exists yet or a new one is forced, so later

@@ -24,7 +24,7 @@ namespace EntityValueSetter
                 // The settings value becomes the server address, and the fixed service account is
                 // used.
                 if (!config.ContainsKey("PIMURL")) throw new Exception("PIMURL has not been set!");
-                LoginHelper.InitilaizeRemoteManager(config["PIMURL"]);
+                LoginHelper.InitializeRemoteManager(config["PIMURL"]);
 
                 // Runs after sign-in because checking the entity and its field types needs the
                 // remote service.

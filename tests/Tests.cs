@@ -86,13 +86,13 @@ public class Tests(PimServerFixture pim) : IClassFixture<PimServerFixture>
     [Fact]
     public void SignInKeepsTheInstanceUnlessANewOneIsForced()
     {
-        LoginHelper.InitilaizeRemoteManager("login", "password", pim.Url);
+        LoginHelper.InitializeRemoteManager("login", "password", pim.Url);
         var instance = RemoteManager.DataService;
 
-        LoginHelper.InitilaizeRemoteManager("other", "other", pim.Url);
+        LoginHelper.InitializeRemoteManager("other", "other", pim.Url);
         Assert.Same(instance, RemoteManager.DataService);
 
-        LoginHelper.InitilaizeRemoteManager("other", "other", pim.Url, createNewInstance: true);
+        LoginHelper.InitializeRemoteManager("other", "other", pim.Url, createNewInstance: true);
         Assert.NotSame(instance, RemoteManager.DataService);
     }
 }
