@@ -30,9 +30,9 @@ namespace EntityValueSetter
                 // remote service.
                 ValidateConfigData(config);
 
-                var prodFromPim = PrepareFieldsToUpdate(config);
+                var updatedFields = PrepareFieldsToUpdate(config);
 
-                RemoteManager.DataService.UpdateFieldsForEntity(prodFromPim);
+                RemoteManager.DataService.UpdateFieldsForEntity(updatedFields);
 
             }
             catch (Exception e)
