@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using inRiver.Remoting;
 using inRiver.Remoting.Objects;
 
